@@ -1,4 +1,5 @@
 using System.Data;
+using System.Transactions;
 using Encore.SqlServer;
 
 namespace Encore.SqlServer.Tests
@@ -14,8 +15,10 @@ namespace Encore.SqlServer.Tests
             }
         }
 
+        // Counts outside any ambient transaction, so it sees only what is committed.
         public static long Count(string table)
         {
+            using (new TransactionScope(TransactionScopeOption.Suppress))
             using (var connection = new SqlDbConnection())
             {
                 return System.Convert.ToInt64(connection.ExecuteScalar(connection.CreateCommand(CommandType.Text, "SELECT COUNT(*) FROM " + table)));
