@@ -332,6 +332,7 @@ namespace Encore.SqlServer
                 // The error code is reset per attempt, so SqlErrorCode reflects only the last
                 // attempt.
                 _errorCode = 0;
+                bool retry = false;
                 try
                 {
                     rowsAffected = cmd.ExecuteNonQuery();
@@ -339,12 +340,8 @@ namespace Encore.SqlServer
                 }
                 catch (SqlException ex)
                 {
-                    if (HandleTimeoutRetry(ex, ref tryNumber, cmd.Command))
-                    {
-                        continue;
-                    }
-                    
-                    if (HandleDeadlockRetry(ex, ref tryNumber, cmd.Command))
+                    retry = HandleTimeoutRetry(ex, ref tryNumber, cmd.Command) || HandleDeadlockRetry(ex, ref tryNumber, cmd.Command);
+                    if (retry)
                     {
                         continue;
                     }
@@ -359,9 +356,9 @@ namespace Encore.SqlServer
                 }
                 finally
                 {
-                    // This runs after every attempt, including ones that retry. Outside a
-                    // transaction the connection is closed each time.
-                    if (_transactionLevel == 0)
+                    // Outside a transaction the connection is closed once no retry follows, since
+                    // a retry runs the command on the same connection.
+                    if (_transactionLevel == 0 && !retry)
                     {
                         Disconnect();
                     }
@@ -385,6 +382,7 @@ namespace Encore.SqlServer
             while (true)
             {
                 _errorCode = 0;
+                bool retry = false;
                 try
                 {
                     count = cmd.ExecuteScalar();
@@ -392,12 +390,8 @@ namespace Encore.SqlServer
                 }
                 catch (SqlException ex)
                 {
-                    if (HandleTimeoutRetry(ex, ref tryNumber, cmd.Command))
-                    {
-                        continue;
-                    }
-                    
-                    if (HandleDeadlockRetry(ex, ref tryNumber, cmd.Command))
+                    retry = HandleTimeoutRetry(ex, ref tryNumber, cmd.Command) || HandleDeadlockRetry(ex, ref tryNumber, cmd.Command);
+                    if (retry)
                     {
                         continue;
                     }
@@ -412,9 +406,9 @@ namespace Encore.SqlServer
                 }
                 finally
                 {
-                    // Outside a transaction the connection is closed after each attempt. Inside
+                    // Outside a transaction the connection is closed once no retry follows. Inside
                     // one it stays open for later commands.
-                    if (_transactionLevel == 0)
+                    if (_transactionLevel == 0 && !retry)
                     {
                         Disconnect();
                     }
