@@ -42,6 +42,32 @@ namespace Encore.SqlServer.Tests
         }
 
         [Fact]
+        public void ChangedSettingsTakeEffect()
+        {
+            Db.Run("DROP TABLE IF EXISTS encore_warehouse.only_here; CREATE TABLE encore_warehouse.only_here (id INT)");
+            using (var connection = new SqlDbConnection())
+            {
+                connection.DBServer = "local";
+                connection.Connect();
+                connection.DBName = "encore_warehouse";
+                Assert.True(connection.Connected);
+                Assert.Equal(0L, connection.ExecuteScalar(connection.CreateCommand(CommandType.Text, "SELECT COUNT(*) FROM only_here")));
+
+                connection.DBName = "encore_modem";
+                connection.DBUsername = ConfigurationManager.AppSettings["uidEWS"];
+                connection.DBPassword = ConfigurationManager.AppSettings["pwdEWS"];
+                Assert.Contains("User ID=encore_ews", connection.ConnectionString);
+                connection.CommandTimeout = 7;
+                ISqlCommandWrapper whoAndWhere = connection.CreateCommand(CommandType.Text, "SELECT CONCAT(CURRENT_USER(), ' ', DATABASE())");
+                Assert.Equal(7, whoAndWhere.CommandTimeout);
+                Assert.Equal("encore_ews@% encore_modem", connection.ExecuteScalar(whoAndWhere));
+
+                connection.DBAuthenticationMode = SQLAuthenticationMode.CurrentUser;
+                Assert.Contains("Integrated Security=True", connection.ConnectionString);
+            }
+        }
+
+        [Fact]
         public void RunsSqlTextAndReadsTheResults()
         {
             Db.Run("DROP TABLE IF EXISTS price; CREATE TABLE price (id INT PRIMARY KEY, name VARCHAR(20), amount DECIMAL(9,2));" +
