@@ -19,15 +19,14 @@ if ! [ -x /usr/sbin/mariadbd ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi
 
+# MariaDB keeps its socket at a fixed path, so that a later run finds the one an earlier run started.
 data=$(mktemp -d /tmp/sqlserver-standin.XXXXXX)
+socket=/tmp/sqlserver-standin-mariadb.sock
 if ! accepts 3306; then
   mariadb-install-db --user=root --datadir="$data/db" --auth-root-authentication-method=socket >"$data/install.log" 2>&1
-  /usr/sbin/mariadbd --no-defaults --user=root --datadir="$data/db" --socket="$data/mysqld.sock" \
+  /usr/sbin/mariadbd --no-defaults --user=root --datadir="$data/db" --socket="$socket" \
     --bind-address=127.0.0.1 --port=3306 --skip-name-resolve >"$data/mariadb.log" 2>&1 &
   wait_for 3306
-  socket="$data/mysqld.sock"
-else
-  socket=/run/mysqld/mysqld.sock
 fi
 
 mariadb --socket="$socket" -u root <<'SQL'

@@ -67,7 +67,6 @@ namespace SqlServerStandIn
         public byte[] Bytes(int count) { Position += count; return _data[(Position - count)..Position]; }
         public string Unicode(int chars) { return Encoding.Unicode.GetString(Bytes(chars * 2)); }
         public string BVarChar() { return Unicode(Byte()); }
-        public string UsVarChar() { return Unicode(UShort()); }
 
         public TdsType TypeInfo()
         {
@@ -91,8 +90,8 @@ namespace SqlServerStandIn
                     t.Length = UShort();
                     break;
                 case TdsType.Table:
-                    BVarChar();
-                    string schema = BVarChar();
+                    BVarChar(); // database
+                    BVarChar(); // schema
                     t.TypeName = BVarChar();
                     ushort count = UShort();
                     t.Columns = new List<TdsType>();
