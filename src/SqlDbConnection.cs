@@ -622,10 +622,12 @@ namespace Encore.SqlServer
                 if (_dbName != value)
                 {
                     _dbName = value;
-                    // An open connection is switched in place, without reopening.
+                    // An open connection is switched in place, without reopening. The cached
+                    // string is cleared too, so the next open also uses the new database.
                     if (Connected)
                     {
                         _dbConnection.ChangeDatabase(_dbName);
+                        _connectionString = String.Empty;
                     }
                     else
                     {

@@ -52,6 +52,7 @@ namespace Encore.SqlServer.Tests
                 connection.DBName = "encore_warehouse";
                 Assert.True(connection.Connected);
                 Assert.Equal(0L, connection.ExecuteScalar(connection.CreateCommand(CommandType.Text, "SELECT COUNT(*) FROM only_here")));
+                Assert.Equal("encore_warehouse", connection.ExecuteScalar(connection.CreateCommand(CommandType.Text, "SELECT DATABASE()")));
 
                 connection.DBName = "encore_modem";
                 connection.DBUsername = ConfigurationManager.AppSettings["uidEWS"];
