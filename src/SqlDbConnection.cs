@@ -155,7 +155,7 @@ namespace Encore.SqlServer
 
             _connectionTimeout = Config.GetInt("ConnectionTimeOut", _defaultConnectionTimeout);
             _commandTimeout = Config.GetInt("CommandTimeOut",_defaultCommandTimeout);
-            _retryAttempts = Config.GetInt("RetryAttempts", 0);
+            _retryAttempts = Config.GetInt("RetryAttempts", _defaultRetryAttempts);
         }
         #region Public Methods
         public void Connect()
