@@ -376,7 +376,7 @@ namespace Encore.SqlServer
 
         public object ExecuteScalar(SqlCommandWrapper cmd)
         {
-            object count = null;
+            object result = null;
             int tryNumber = 1;
 
             while (true)
@@ -385,7 +385,7 @@ namespace Encore.SqlServer
                 bool retry = false;
                 try
                 {
-                    count = cmd.ExecuteScalar();
+                    result = cmd.ExecuteScalar();
                     break;
                 }
                 catch (SqlException ex)
@@ -414,7 +414,7 @@ namespace Encore.SqlServer
                     }
                 }
             }
-            return count;
+            return result;
         }
         #endregion
 
@@ -774,17 +774,17 @@ namespace Encore.SqlServer
             Log.LogError(BuildSQLErrorString(command, tryNumber, "SQL Error, CommandText: "), ex, MethodBase.GetCurrentMethod().DeclaringType);
         }
 
-        private string BuildSQLErrorString(IDbCommand command, int tryNumber, string oppErrorString)
+        private string BuildSQLErrorString(IDbCommand command, int tryNumber, string errorPrefix)
         {
             string errorString = "";
 
             if (command == null)
             {
-                errorString = oppErrorString + "null, Try number: " + tryNumber.ToString();
+                errorString = errorPrefix + "null, Try number: " + tryNumber.ToString();
             }
             else
             {
-                errorString = oppErrorString + command.CommandText + ", Try number: " + tryNumber.ToString();
+                errorString = errorPrefix + command.CommandText + ", Try number: " + tryNumber.ToString();
 
                 // Parameter names and values are written into the log text as they stand.
                 if (command.Parameters.Count > 0)
